@@ -372,6 +372,42 @@ namespace CbReg
 			return functionReturnValue;
 		}
 
+		/// <summary>
+		/// Writes the string as UTF-16 with its terminator, within Length bytes. Returns bytes
+		/// written, never more than Length.
+		/// </summary>
+		internal static UInt32 StringToData(string Object, IntPtr Data, UInt32 Length)
+		{
+			byte[] bytes = System.Text.Encoding.Unicode.GetBytes(Object + "\0");
+			return ByteArrayToData(bytes, Data, Length & ~1u);
+		}
+
+		// Reads and writes a Windows FILETIME (LARGE_INTEGER) in the raw buffer.
+		internal DateTime ReadTime(int Offset)
+		{
+			return DateTime.FromFileTimeUtc(Marshal.ReadInt64(RawData, Offset));
+		}
+
+		internal void WriteTime(int Offset, DateTime Value)
+		{
+			Marshal.WriteInt64(RawData, Offset, Value.ToFileTimeUtc());
+		}
+
+		// A counted UTF-16 string at Offset, its byte length read at LengthOffset.
+		internal string ReadCounted(int LengthOffset, int Offset)
+		{
+			return DataToString(RawData + Offset, (uint)Marshal.ReadInt32(RawData, LengthOffset));
+		}
+
+		// Writes a counted UTF-16 string with no terminator and stores its byte length.
+		internal UInt32 WriteCounted(int LengthOffset, int Offset, string Value)
+		{
+			byte[] bytes = System.Text.Encoding.Unicode.GetBytes(Value ?? "");
+			UInt32 size = ByteArrayToData(bytes, RawData + Offset, RawDataBufferLength - (uint)Offset);
+			Marshal.WriteInt32(RawData, LengthOffset, (int)size);
+			return size;
+		}
+
 		internal static UInt32 ByteArrayToData(byte[] Object, IntPtr Data, UInt32 Length)
 		{
 			UInt32 functionReturnValue = default(UInt32);

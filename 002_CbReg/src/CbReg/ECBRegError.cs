@@ -27,6 +27,10 @@ namespace CbReg
 				mErrorCode = -1;
 		}
 
+		public ECBRegError(UInt32 ErrorCode) : this(GetMessageFromErrorCode(ErrorCode), ErrorCode)
+		{
+		}
+
 		public ECBRegError(string Message) : base(1359, Message)
 		{
 		}
