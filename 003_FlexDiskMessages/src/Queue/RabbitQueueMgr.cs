@@ -97,6 +97,11 @@ namespace FlexDiskMessages.Queue
             where TReq : class
             where TResp : class
             {
+            if (!_initialized)
+            {
+                _logger.Info("Initializing queue manager.");
+                Initialize();
+            }
             return _bus.Request<TReq, TResp>(requestType);
         }
 
