@@ -81,10 +81,10 @@ namespace BrivoTra
                 var fileAppenderPathArray = fileAppenderPath as string[] ?? fileAppenderPath.ToArray();
                 if (fileAppenderPathArray.Any())
                 {
-                    var path = fileAppenderPathArray.First();
+                    var path = Environment.ExpandEnvironmentVariables(fileAppenderPathArray.First());
                     var directory = Path.GetDirectoryName(path);
                     if (directory != null) Directory.CreateDirectory(directory);
-                    fileAppender.File = Environment.ExpandEnvironmentVariables(path);
+                    fileAppender.File = path;
                     // ActivateOptions is needed for the new File value to take effect.
                     fileAppender.ActivateOptions();
                 }

@@ -1,5 +1,5 @@
 using System;
-using FlexDisk.Common.Extensions.BrivoTra.Extensions;
+using FlexDiskMessages.Extensions;
 using FlexDiskMessages.Queue;
 using log4net;
 using Ninject.Modules;
