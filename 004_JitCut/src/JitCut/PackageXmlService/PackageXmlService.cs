@@ -9,7 +9,8 @@ namespace JitCut.PackageXmlService
         LocalDisk = 1,
         FlexDisk = 2,
         Cloud = 3,
-        LwCloud = 4
+        LwCloud = 4,
+        Appv = 5
     }
 
     public enum VirtualDiskType
