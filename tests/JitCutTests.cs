@@ -67,5 +67,37 @@ namespace Tests
             StringAssert.Contains("There is no shortcut at index: 5", File.ReadAllText(Path.Combine(Path.GetDirectoryName(typeof(JitCut.Api.ApiClient).Assembly.Location), "JitCut.log")));
             Run("/xml " + Path.Combine(_work, "missing.package.xml") + " 0", 1);
         }
+
+        [Test]
+        public void VersionOnePackageMapsToModelWithHashedMountAndIcon()
+        {
+            File.WriteAllText(_package, "<Package><Name>Old</Name><BasicPackageCreationMode>true</BasicPackageCreationMode></Package>");
+            var service = new JitCut.PackageXmlService.Service.PackageXmlService(new JitCut.PackageXmlService.Mapping.PackageMapper());
+            var package = service.GetPackage(_package);
+            Assert.AreEqual("Old", package.DisplayName);
+            Assert.AreEqual(JitCut.PackageXmlService.PackageType.Vhd, package.PackageType);
+            Assert.AreEqual("app.vhd", package.FileName);
+            package.Links.Add(new JitCut.PackageXmlService.Package.Link { Location = "a.lnk", Target = "t" });
+            var model = AutoMapper.Mapper.Map<JitCut.Api.JitCutModel>(package);
+            var hash = JitCut.Crypto.HashManager.Get().HashString(Path.Combine(package.FilePath, "app.vhd"));
+            Assert.AreEqual(Path.Combine(@"c:\FADIA-T\VHDM", hash), model.VhdMountDir);
+            Assert.AreEqual("a.lnk", model.Shortcuts[0].ShortcutLocation);
+            Assert.AreEqual(Path.Combine(package.FilePath, "app.ico"), model.Shortcuts[0].IconLocation);
+            File.WriteAllText(_package, "<Package Version=\"9\" />");
+            Assert.Throws<NotSupportedException>(() => service.GetPackage(_package));
+        }
+
+        [Test]
+        public void CloudPathsAreToldApartAndParsed()
+        {
+            var fs = new LwL.Sys.Io.Cloud.Cloud.CloudFileSystem();
+            fs.Path.Parse("s3://bucket/dir/app.vhd", out var scheme, out var bucket, out var key);
+            Assert.AreEqual(new[] { "s3", "bucket", "dir/app.vhd" }, new[] { scheme, bucket, key });
+            fs.Path.Parse("https://acct.blob.core.windows.net/box/app.vhd", out scheme, out bucket, out key);
+            Assert.AreEqual(new[] { "azure", "box", "app.vhd" }, new[] { scheme, bucket, key });
+            Assert.IsTrue(fs.Path.IsGoogle("gs://b/k") && fs.Path.IsCloud("gs://b/k"));
+            Assert.IsFalse(fs.Path.IsCloud(@"\\server\share\app.package.xml"));
+            Assert.AreEqual("s3://bucket/dir", fs.Path.GetDirectoryName("s3://bucket/dir/app.vhd"));
+        }
     }
 }
