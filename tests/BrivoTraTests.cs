@@ -84,5 +84,33 @@ namespace Tests
             Assert.AreEqual(0, Run("Vhd", "/tmp/none.vhd", "--nosuchoption"));
             Assert.AreEqual(1, Run("Vhd", Path.GetTempPath() + "/q-" + Guid.NewGuid() + "/%username%.vhd", "-s S-1 -u x -q abc"));
         }
+
+        [Test]
+        public void DiskModeChoosesTheQueueManagerIgnoringCase()
+        {
+            var settings = BrivoTra.Properties.Settings.Default;
+            var mode = settings.DiskMode;
+            try
+            {
+                settings.DiskMode = "vhd";
+                using (var kernel = new Ninject.StandardKernel(new BrivoTra.Ninject.NotifierModule()))
+                    Assert.AreSame(Ninject.ResolutionExtensions.Get<IQueueMgr>(kernel), Ninject.ResolutionExtensions.Get<IQueueMgr>(kernel));
+                using (var kernel = new Ninject.StandardKernel(new BrivoTra.Ninject.NotifierModule()))
+                    Assert.IsInstanceOf<BrivoTra.Ninject.EmptyQueueMgr>(Ninject.ResolutionExtensions.Get<IQueueMgr>(kernel));
+                settings.DiskMode = "FLEXDISK";
+                settings.MqConnectionString = FlexDiskMessages.Extensions.StringExtensions.AesEncrypt("host=localhost;password=x");
+                using (var kernel = new Ninject.StandardKernel(new BrivoTra.Ninject.NotifierModule()))
+                {
+                    kernel.Bind<Ninject.Extensions.Logging.ILogger>().To<FlexDiskMessagesTests.ConsoleLogger>();
+                    var manager = Ninject.ResolutionExtensions.Get<IQueueMgr>(kernel);
+                    Assert.IsInstanceOf<RabbitQueueMgr>(manager);
+                    Assert.AreEqual("host=localhost;password=x", manager.ConnectionString);
+                }
+            }
+            finally
+            {
+                settings.DiskMode = mode;
+            }
+        }
     }
 }
