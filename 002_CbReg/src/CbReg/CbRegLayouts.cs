@@ -14,18 +14,11 @@ namespace CbReg
 
         object ToKeyNodeInformationObject()
         {
-            int classOffset = Marshal.ReadInt32(RawData, 12);
-            return new CbRegKeyNodeInformation
-            {
-                LastWriteTime = ReadTime(0),
-                Name = ReadCounted(20, 24),
-                Class = classOffset == 0 ? null : DataToString(RawData + classOffset, (uint)Marshal.ReadInt32(RawData, 16))
-            };
+            return new CbRegKeyNodeInformation { LastWriteTime = ReadTime(0), Name = ReadCounted(20, 24), Class = ReadClass() };
         }
 
         object ToKeyFullInformationObject()
         {
-            int classOffset = Marshal.ReadInt32(RawData, 12);
             return new CbRegKeyFullInformation
             {
                 LastWriteTime = ReadTime(0),
@@ -35,8 +28,15 @@ namespace CbReg
                 Values = (uint)Marshal.ReadInt32(RawData, 32),
                 MaxValueNameLen = (uint)Marshal.ReadInt32(RawData, 36),
                 MaxValueDataLen = (uint)Marshal.ReadInt32(RawData, 40),
-                Class = classOffset == 0 ? null : DataToString(RawData + classOffset, (uint)Marshal.ReadInt32(RawData, 16))
+                Class = ReadClass()
             };
+        }
+
+        // Node and full information both keep ClassOffset at 12 and ClassLength at 16; offset 0 means no class.
+        string ReadClass()
+        {
+            int classOffset = Marshal.ReadInt32(RawData, 12);
+            return classOffset == 0 ? null : DataToString(RawData + classOffset, (uint)Marshal.ReadInt32(RawData, 16));
         }
 
         object ToKeyNameInformationObject()

@@ -102,9 +102,14 @@ namespace LwL.Sys.Io.Cloud.Cloud
             bucket = null;
             key = path;
             if (!IsCloud(path)) return;
-            var rest = path.Substring(path.IndexOf("://", StringComparison.Ordinal) + 3);
-            scheme = IsAzure(path) ? "azure" : path.Substring(0, path.IndexOf("://", StringComparison.Ordinal)).ToLowerInvariant();
-            if (IsAzure(path)) rest = rest.Substring(rest.IndexOf('/') + 1);
+            var separator = path.IndexOf("://", StringComparison.Ordinal);
+            var rest = path.Substring(separator + 3);
+            scheme = path.Substring(0, separator).ToLowerInvariant();
+            if (IsAzure(path))
+            {
+                scheme = "azure";
+                rest = rest.Substring(rest.IndexOf('/') + 1);
+            }
             var slash = rest.IndexOf('/');
             bucket = slash < 0 ? rest : rest.Substring(0, slash);
             key = slash < 0 ? string.Empty : rest.Substring(slash + 1);
