@@ -565,7 +565,7 @@ namespace JitCut.Task
             // occurrence.
             var mountDir = _fileSystem.Path.GetDirectoryName(package.ChildFileNameAndPath.Replace("VHDW", "VHDM"));
 
-            _fileSystem.Path.Parse(parsedPath, out _, out var bucket, out var cloudPath);
+            _fileSystem.Path.Parse(shadowName, out _, out var bucket, out var cloudPath);
 
             Progress?.Invoke(this, new ProgressChangedEventArgs(40, null));
             Logger.Debug($"Clearing existing disk shadows matching path: {localShadowPath}.");

@@ -1,3 +1,7 @@
+// Replacement for the maker's cloud file-system library (LwL.Sys.Io.Cloud, not served), with only the members
+// JitCut calls. Cloud storage (S3, Azure blob, Google) is stood in for by a folder on this machine that holds
+// buckets and keys: s3://bucket/key, gs://bucket/key and https://account.blob.core.windows.net/bucket/key are
+// the file <bucket>/<key> under the folder that CLOUD_STORAGE_ROOT names (else ~/cloud-storage).
 using System;
 using System.IO;
 using LwL.Sys.Io.Cloud.AmazonS3;
@@ -71,11 +75,28 @@ namespace LwL.Sys.Io.Cloud.Google
 namespace LwL.Sys.Io.Cloud.Cloud
 {
     /// <summary>
-    /// The file system the program uses: local and cifs/UNC paths go to this machine's file system;
-    /// cloud paths are parsed, and their files can't be read here.
+    /// The file system the program uses: local and cifs/UNC paths go to this machine's file system,
+    /// cloud paths to the storage folder.
     /// </summary>
     public class CloudFileSystem : ICloudFileSystem, ICloudPath, ICloudFile, ICloudDirectory
     {
+        /// <summary>
+        /// The file of a key in a bucket of the storage folder.
+        /// </summary>
+        public static string StorageFile(string bucket, string key) =>
+            IoPath.Combine(Environment.GetEnvironmentVariable("CLOUD_STORAGE_ROOT") ??
+                           IoPath.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "cloud-storage"), bucket, key);
+
+        /// <summary>
+        /// The file on this machine: a local or cifs path with this machine's separators, or the storage file.
+        /// </summary>
+        private string LocalFile(string path)
+        {
+            if (!IsCloud(path)) return path.Replace('\\', IoPath.DirectorySeparatorChar);
+            Parse(path, out _, out var bucket, out var key);
+            return StorageFile(bucket, key);
+        }
+
         public ICloudPath Path => this;
         public ICloudFile File => this;
         public ICloudDirectory Directory => this;
@@ -124,7 +145,7 @@ namespace LwL.Sys.Io.Cloud.Cloud
         public string Combine(string path1, string path2)
         {
             if (IsCloud(path1)) return path1.TrimEnd('/') + "/" + path2.TrimStart('/');
-            return IoPath.Combine(path1, path2);
+            return LocalFile(IoPath.Combine(path1, path2));
         }
 
         public string GetDirectoryName(string path)
@@ -136,14 +157,12 @@ namespace LwL.Sys.Io.Cloud.Cloud
 
         public void Download(string source, string target, bool overwrite)
         {
-            if (IsCloud(source))
-                throw new NotSupportedException("No cloud storage can be reached for: " + source);
             var directory = IoPath.GetDirectoryName(target);
             if (!string.IsNullOrEmpty(directory)) IoDirectory.CreateDirectory(directory);
-            IoFile.Copy(source, target, overwrite);
+            IoFile.Copy(LocalFile(source), target, overwrite);
         }
 
-        public bool Exists(string path) => !IsCloud(path) && IoFile.Exists(path);
+        public bool Exists(string path) => IoFile.Exists(LocalFile(path));
 
         /// <summary>
         /// The region of an S3 path: AWS_REGION from this machine's environment, else us-east-1.
