@@ -13,7 +13,7 @@ namespace Tests
     public class BrivoTraTests
     {
         // Runs BrivoTra.exe under Mono from a copy of its folder whose config has the given disk mode.
-        static int Run(string diskMode, string vhdPath, string arguments)
+        static int Run(string diskMode, string vhdPath, string arguments, string home = null)
         {
             var source = Path.GetDirectoryName(typeof(BrivoTra.Notifier).Assembly.Location);
             var folder = Path.Combine(Path.GetTempPath(), "brivotra-" + Guid.NewGuid());
@@ -25,6 +25,7 @@ namespace Tests
                 .Replace("<value>FlexDisk</value>", "<value>" + diskMode + "</value>")
                 .Replace("%HOME%/ProfileDisks/%username%.vhd", vhdPath));
             var start = new ProcessStartInfo("mono", "BrivoTra.exe " + arguments) { WorkingDirectory = folder, UseShellExecute = false };
+            if (home != null) start.EnvironmentVariables["HOME"] = home;
             using (var process = Process.Start(start))
             {
                 process.WaitForExit(60000);
@@ -79,9 +80,11 @@ namespace Tests
         }
 
         [Test]
-        public void BadCommandLineExitsZeroAndBadSizeExitsOne()
+        public void BadCommandLineExitsZeroAndLogsUnderTheExpandedPathAndBadSizeExitsOne()
         {
-            Assert.AreEqual(0, Run("Vhd", "/tmp/none.vhd", "--nosuchoption"));
+            var home = Path.Combine(Path.GetTempPath(), "home-" + Guid.NewGuid());
+            Assert.AreEqual(0, Run("Vhd", "/tmp/none.vhd", "--nosuchoption", home));
+            Assert.IsTrue(File.Exists(Path.Combine(home, "ProfileUnity", "BrivoTra.log")));
             Assert.AreEqual(1, Run("Vhd", Path.GetTempPath() + "/q-" + Guid.NewGuid() + "/%username%.vhd", "-s S-1 -u x -q abc"));
         }
 
