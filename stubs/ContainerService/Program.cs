@@ -39,7 +39,7 @@ namespace ContainerService
                     answer = Handle(request.HttpMethod + " " + request.Url.AbsolutePath.Substring(root.Length).Trim('/'),
                         body.Trim() == "" ? new JObject() : JToken.Parse(body));
                     if (answer == null) status = 404;
-                    File.WriteAllText(args[1], _state.ToString());
+                    if (request.HttpMethod != "GET") File.WriteAllText(args[1], _state.ToString());
                 }
                 catch (Exception e)
                 {
@@ -106,7 +106,7 @@ namespace ContainerService
         /// </summary>
         private static string Source(JToken shadow)
         {
-            if (Same(shadow["Kind"], "CIFS")) return ((string)shadow["RemotePath"]).Replace('\\', Path.DirectorySeparatorChar);
+            if (Same(shadow["Kind"], "CIFS")) return new CloudFileSystem().LocalFile((string)shadow["RemotePath"]);
             var bucket = Same(shadow["Kind"], "azureBlob") ? shadow["AzureBlobContainerName"] : shadow["BucketName"];
             return CloudFileSystem.StorageFile((string)bucket, (string)shadow["RemotePath"]);
         }

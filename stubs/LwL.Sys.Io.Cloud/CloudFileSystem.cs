@@ -90,7 +90,7 @@ namespace LwL.Sys.Io.Cloud.Cloud
         /// <summary>
         /// The file on this machine: a local or cifs path with this machine's separators, or the storage file.
         /// </summary>
-        private string LocalFile(string path)
+        public string LocalFile(string path)
         {
             if (!IsCloud(path)) return path.Replace('\\', IoPath.DirectorySeparatorChar);
             Parse(path, out _, out var bucket, out var key);
