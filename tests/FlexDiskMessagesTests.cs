@@ -91,5 +91,11 @@ namespace Tests
             Assert.AreNotEqual(secret, secret.AesEncrypt());
             Assert.AreEqual(secret, secret.AesEncrypt().AesDecrypt());
         }
+
+        [Test]
+        public void PascalCaseSkipsRepeatedAndOuterSpaces()
+        {
+            Assert.AreEqual("UserStateChange", " user  STATE change ".ToPascalCase());
+        }
     }
 }

@@ -569,7 +569,8 @@ namespace FlexDiskMessages.Extensions
             var t = Thread.CurrentThread.CurrentCulture.TextInfo;
             var sb = new StringBuilder();
             sb.Append(t.ToTitleCase(value).Replace(" ", ""));
-            sb[0] = t.ToLower(sb[0]);
+            if (sb.Length > 0)
+                sb[0] = t.ToLower(sb[0]);
             return sb.ToString();
         }
 
@@ -577,7 +578,7 @@ namespace FlexDiskMessages.Extensions
         {
             var t = Thread.CurrentThread.CurrentCulture.TextInfo;
             var sb = new StringBuilder();
-            var split = value.Split(' ');
+            var split = value.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             foreach (var s in split)
             {
                 sb.Append(t.ToUpper(s[0]));

@@ -53,9 +53,12 @@ namespace FlexDiskMessages.Queue
         {
             get
             {
-                if (!_initialized)
+                lock (_lock)
                 {
-                    Initialize();
+                    if (!_initialized)
+                    {
+                        Initialize();
+                    }
                 }
                 return _bus;
             }
@@ -97,10 +100,13 @@ namespace FlexDiskMessages.Queue
             where TReq : class
             where TResp : class
             {
-            if (!_initialized)
+            lock (_lock)
             {
-                _logger.Info("Initializing queue manager.");
-                Initialize();
+                if (!_initialized)
+                {
+                    _logger.Info("Initializing queue manager.");
+                    Initialize();
+                }
             }
             return _bus.Request<TReq, TResp>(requestType);
         }
@@ -109,14 +115,17 @@ namespace FlexDiskMessages.Queue
         {
             try
             {
-                if (!_initialized)
+                lock (_lock)
                 {
-                    _logger.Info("Initializing queue manager.");
-                    Initialize();
+                    if (!_initialized)
+                    {
+                        _logger.Info("Initializing queue manager.");
+                        Initialize();
+                    }
                 }
                 _bus.PublishAsync(stateChange).ContinueWith(task =>
                 {
-                    if (task.IsCompleted)
+                    if (task.Status == System.Threading.Tasks.TaskStatus.RanToCompletion)
                     {
                         _logger.Debug("Published statechange message to the fabric successfully for user: "
                                       + stateChange.UserName + " on " + stateChange.MachineName);
