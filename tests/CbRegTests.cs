@@ -29,6 +29,7 @@ namespace Tests
             {
                 Assert.AreEqual("Filter is Not Active", Assert.Throws<ECBRegError>(() => registry.AddFilteredProcessById(1, true)).Message);
                 Assert.AreEqual("Filter is Not Active", Assert.Throws<ECBRegError>(() => registry.RemoveNonFilteredProcessByName("a.exe")).Message);
+                registry.Dispose();
             }
         }
 

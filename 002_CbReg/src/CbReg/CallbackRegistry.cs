@@ -91,6 +91,10 @@ namespace CbReg
         /// </summary>
         void IDisposable_Dispose(bool disposing)
         {
+            // A second Dispose returns here, before the handle would be freed again.
+            if (mDisposed)
+                return;
+            mDisposed = true;
             // Dispose runs this body, and StopFilter does nothing when no filter is running.
             StopFilter();
             // Freeing a GCHandle that is not allocated throws, so this must run only once per
