@@ -77,6 +77,9 @@ namespace Tests
             File.WriteAllText(Path.Combine(folder, "kept.vhd"), "existing");
             Assert.AreEqual(0, Run("Vhd", folder + "/%username%.vhd", "-s " + sid + " -u kept"));
             Assert.AreEqual("existing", File.ReadAllText(Path.Combine(folder, "kept.vhd")));
+
+            Assert.AreEqual(0, Run("Vhd", folder + "/%username%.vhd", "-s " + sid));
+            Assert.IsTrue(File.Exists(Path.Combine(folder, Environment.UserName + ".vhd")));
         }
 
         [Test]

@@ -182,8 +182,8 @@ namespace BrivoTra
                     }
                 }
 
-                // The parser does not require -u, so a null UserName reaches HandleVhd, where
-                // userName.Replace throws.
+                // The parser does not require -u. Without it HandleVhd names the disk after the
+                // user running this process.
                 HandleVhd(options.UserSid, options.UserName);
     }
             else
@@ -201,7 +201,7 @@ namespace BrivoTra
         private void HandleVhd(string userSid, string userName)
         {
             // First, create / attach VHD.
-            var vhdPath = Regex.Replace(Settings.Default.VirtualDiskPath, Regex.Escape("%username%"), userName.Replace("$", "$$"), RegexOptions.IgnoreCase);
+            var vhdPath = Regex.Replace(Settings.Default.VirtualDiskPath, Regex.Escape("%username%"), (userName ?? Environment.UserName).Replace("$", "$$"), RegexOptions.IgnoreCase);
             // %username% was already replaced by the case-insensitive regex above, with "$"
             // doubled so the name is taken literally. That matters because expansion here uses
             // this process's environment, not the target user's. For example,
@@ -462,39 +462,41 @@ namespace BrivoTra
             try
             {
                 _logger.Debug("Running command line: " + commandLine + ". Executable: " + exePath);
-                var process = new Process();
-                var startInfo = new ProcessStartInfo
+                using (var process = new Process())
                 {
-                    CreateNoWindow = true,
-                    FileName = exePath,
-                    Arguments = commandLine,
-                    LoadUserProfile = false,
-                    UseShellExecute = false,
-                    WindowStyle = ProcessWindowStyle.Hidden
-                };
-                process.StartInfo = startInfo;
-                process.Start();
-                _logger.Debug("Process started. Waiting for exit.");
-
-                // Polls in 100 ms steps. There is no overall timeout: the loop ends only when the
-                // process exits.
-                do
-                {
-                    if (!process.HasExited)
+                    var startInfo = new ProcessStartInfo
                     {
-                        process.Refresh();
+                        CreateNoWindow = true,
+                        FileName = exePath,
+                        Arguments = commandLine,
+                        LoadUserProfile = false,
+                        UseShellExecute = false,
+                        WindowStyle = ProcessWindowStyle.Hidden
+                    };
+                    process.StartInfo = startInfo;
+                    process.Start();
+                    _logger.Debug("Process started. Waiting for exit.");
+
+                    // Polls in 100 ms steps. There is no overall timeout: the loop ends only when the
+                    // process exits.
+                    do
+                    {
+                        if (!process.HasExited)
+                        {
+                            process.Refresh();
+                        }
+                    } while (!process.WaitForExit(100));
+
+
+                    // ExitCode is read only after exit. A non-zero code becomes the Win32Exception's
+                    // NativeErrorCode.
+                    if (process.ExitCode != 0)
+                    {
+                        _logger.Warn("Detected error in command line result. Throwing Win32Exception.");
+                        throw new Win32Exception(process.ExitCode);
                     }
-                } while (!process.WaitForExit(100));
-
-
-                // ExitCode is read only after exit. A non-zero code becomes the Win32Exception's
-                // NativeErrorCode.
-                if (process.ExitCode != 0)
-                {
-                    _logger.Warn("Detected error in command line result. Throwing Win32Exception.");
-                    throw new Win32Exception(process.ExitCode);
+                    _logger.Debug("Process started successfully.");
                 }
-                _logger.Debug("Process started successfully.");
             }
             catch (Exception e)
             {

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Reflection;
@@ -13,7 +14,7 @@ namespace Costura
         /// Remembers requested names that failed, so repeat AssemblyResolve calls for them return
         /// null at once.
         /// </summary>
-        private static readonly Dictionary<string, bool> nullCache = new Dictionary<string, bool>();
+        private static readonly ConcurrentDictionary<string, bool> nullCache = new ConcurrentDictionary<string, bool>();
 
         private static readonly Dictionary<string, string> assemblyNames = new Dictionary<string, string>();
         private static readonly Dictionary<string, string> symbolNames = new Dictionary<string, string>();
@@ -69,7 +70,7 @@ namespace Costura
             {
                 // The full requested name is cached, so a different version or culture of the same
                 // assembly is tried anew.
-                nullCache.Add(assemblyName, true);
+                nullCache.TryAdd(assemblyName, true);
 
                 // A normal Assembly.Load is attempted only for retargetable references, and only
                 // on the first failure, since later calls hit the cache.
