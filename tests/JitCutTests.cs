@@ -108,6 +108,24 @@ namespace Tests
         }
 
         [Test]
+        public void PackageIsFreeForTheNextActivationOnceOneEnds()
+        {
+            var folder = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = _work;
+            try
+            {
+                new JitCut.Task.TaskExecutor(new LwL.Sys.Io.Cloud.Cloud.CloudFileSystem(), _package, "-1", true).Execute();
+                var next = new Thread(() => new JitCut.Task.TaskExecutor(new LwL.Sys.Io.Cloud.Cloud.CloudFileSystem(), _package, "-1", true).Execute()) { IsBackground = true };
+                next.Start();
+                Assert.IsTrue(next.Join(10000));
+            }
+            finally
+            {
+                Environment.CurrentDirectory = folder;
+            }
+        }
+
+        [Test]
         public void IndexPastTheLastShortcutRunsNothing()
         {
             var output = Run("/xml " + _package + " 5");
@@ -115,6 +133,9 @@ namespace Tests
             Assert.IsFalse(File.Exists(Path.Combine(_work, "ran0")) || File.Exists(Path.Combine(_work, "ran1")));
             StringAssert.Contains("There is no shortcut at index: 5", Log);
             Run("/xml " + Path.Combine(_work, "missing.package.xml") + " 0", 1);
+            File.Copy(_package, Path.Combine(_work, "nodisk.package.xml"));
+            StringAssert.Contains("Failed to create child VHD", Run("/xml " + Path.Combine(_work, "nodisk.package.xml") + " 0", 1));
+            Assert.IsFalse(File.Exists(Path.Combine(_work, "ran0")));
         }
 
         [Test]
@@ -155,16 +176,21 @@ namespace Tests
             var shortcut = new { Id = "S1", Target = "/bin/touch", Arguments = _work + "/ran" };
             Serve(new { JitCuts = new[] {
                 new { Id = "J1", VhdPath = _work + "/app.vhd", VhdMountDir = _work + "/mnt1", Shortcuts = new[] { shortcut } },
-                new { Id = "J2", VhdPath = _work + "/app.vhd", VhdMountDir = _work + "/mnt2", Shortcuts = new[] { shortcut } } } });
+                new { Id = "J2", VhdPath = _work + "/app.vhd", VhdMountDir = _work + "/mnt2", Shortcuts = new[] { shortcut } },
+                new { Id = "J3", VhdPath = _work + "/none.vhd", VhdMountDir = _work + "/mnt3", Shortcuts = new[] { shortcut } } } });
             Assert.AreEqual("20% \n40% \n60% \n80% \n100% \n", Run("J1 s1"));
             Assert.AreEqual("disk", File.ReadAllText(Path.Combine(_work, "mnt1", "app.vhd")));
             Assert.IsTrue(File.Exists(Path.Combine(_work, "ran")));
-            Assert.AreEqual(new[] { "J2" }, State["JitCuts"].Select(m => (string)m["Id"]).ToArray());
+            Assert.AreEqual(new[] { "J2", "J3" }, State["JitCuts"].Select(m => (string)m["Id"]).ToArray());
 
             File.Delete(Path.Combine(_work, "ran"));
             Assert.AreEqual("20% \n40% \n60% \n", Run("J2 unknown"));
             Assert.IsFalse(File.Exists(Path.Combine(_work, "ran")));
             StringAssert.Contains("Could not locate JITCut shortcut information. GUID: unknown", Log);
+
+            StringAssert.Contains("Could not mount VHD", Run("J3 s1", 1));
+            Assert.IsFalse(File.Exists(Path.Combine(_work, "ran")));
+            Assert.AreEqual(new[] { "J3" }, State["JitCuts"].Select(m => (string)m["Id"]).ToArray());
         }
 
         [Test]

@@ -68,7 +68,10 @@ namespace JitCut.Task
             Logger.Debug($"Getting model from container service API for {_jitGuid}");
             var model = GetModel();
             Logger.Debug($"Model gotten. Attaching VHD: {model.VhdPath} to {model.VhdMountDir}");
-            Mount(GetExePath("vhd.exe"), model.VhdPath, model.VhdMountDir);
+            if (!Mount(GetExePath("vhd.exe"), model.VhdPath, model.VhdMountDir))
+            {
+                throw new JitCutException($"Could not mount VHD: {model.VhdPath} to path: {model.VhdMountDir}. Check VHD logs for details.");
+            }
             Progress?.Invoke(this, new ProgressChangedEventArgs(20, null));
             Logger.Debug("Deleting JITCut and then running player");
             CleanJitCut();
@@ -146,8 +149,9 @@ namespace JitCut.Task
                 try
                 {
                     Logger.Debug("Waiting for package mutex.");
-                    // Blocks until no other process holds this package's mutex.
-                    mutex.WaitOne();
+                    // Blocks until no other process holds this package's mutex. The call that
+                    // created it already owns it, and a second wait would take it twice.
+                    if (!exists) mutex.WaitOne();
                     Logger.Debug("Package mutex acquired. Performing operations.");
                 }
                 catch (Exception e)
@@ -204,13 +208,19 @@ namespace JitCut.Task
                         if (!Settings.Default.Validate)
                         {
                             Logger.Debug($"Creating child VHD at path: {childVhdPath}");
-                            CreateChild(GetExePath("vhd.exe"), jitCut.VhdPath, childVhdPath);
+                            if (!CreateChild(GetExePath("vhd.exe"), jitCut.VhdPath, childVhdPath))
+                            {
+                                throw new JitCutException($"Failed to create child VHD at path: {childVhdPath}. Check VHD logs for more details. Can not continue.");
+                            }
                             Progress?.Invoke(this, new ProgressChangedEventArgs(20, null));
                             Logger.Debug($"Child VHD created at path: {childVhdPath}.");
                         }
 
                         Logger.Debug($"Mounting VHD: {childVhdPath} to path: {jitCut.VhdMountDir}");
-                        Mount(GetExePath("vhd.exe"), childVhdPath, jitCut.VhdMountDir);
+                        if (!Mount(GetExePath("vhd.exe"), childVhdPath, jitCut.VhdMountDir))
+                        {
+                            throw new JitCutException($"Could not mount child VHD: {childVhdPath} to path: {jitCut.VhdMountDir}. Check VHD logs for details.");
+                        }
                         Logger.Debug("Mount completed.");
                         Progress?.Invoke(this, new ProgressChangedEventArgs(40, null));
                         // In Validate mode the stale entries are removed only after the mount
@@ -709,47 +719,49 @@ namespace JitCut.Task
             try
             {
                 Logger.Debug($"Running command line: {commandLine}. Executable: {exePath}");
-                var process = new Process();
-                var startInfo = new ProcessStartInfo();
-                exePath = EscapePath(exePath);
-                Logger.Debug($"Final executable path: {exePath}");
+                using (var process = new Process())
+                {
+                    var startInfo = new ProcessStartInfo();
+                    exePath = EscapePath(exePath);
+                    Logger.Debug($"Final executable path: {exePath}");
 
-                startInfo.CreateNoWindow = true;
-                startInfo.FileName = exePath;
-                startInfo.Arguments = commandLine;
-                startInfo.LoadUserProfile = false; //we don't want this
-                startInfo.UseShellExecute = shellExecute;
-                startInfo.WindowStyle = windowStyle;
-                if (!string.IsNullOrEmpty(workingDir))
-                {
-                    Logger.Debug($"Working dir: {workingDir} existence state: {Directory.Exists(workingDir)}");
-                    workingDir = EscapePath(workingDir);
-                    Logger.Debug($"Final working directory: {workingDir}");
-                    startInfo.WorkingDirectory = workingDir;
-                }
-                process.StartInfo = startInfo;
-                process.Start();
-                Logger.Debug("Process started. Waiting for exit.");
-                // Without waiting, the exit code is never checked, so a failing process goes
-                // unnoticed here.
-                if(!wait) return;
-                //This fixes hangs experienced on some code paths
-                do
-                {
-                    if (!process.HasExited)
+                    startInfo.CreateNoWindow = true;
+                    startInfo.FileName = exePath;
+                    startInfo.Arguments = commandLine;
+                    startInfo.LoadUserProfile = false; //we don't want this
+                    startInfo.UseShellExecute = shellExecute;
+                    startInfo.WindowStyle = windowStyle;
+                    if (!string.IsNullOrEmpty(workingDir))
                     {
-                        process.Refresh();
+                        Logger.Debug($"Working dir: {workingDir} existence state: {Directory.Exists(workingDir)}");
+                        workingDir = EscapePath(workingDir);
+                        Logger.Debug($"Final working directory: {workingDir}");
+                        startInfo.WorkingDirectory = workingDir;
                     }
+                    process.StartInfo = startInfo;
+                    process.Start();
+                    Logger.Debug("Process started. Waiting for exit.");
+                    // Without waiting, the exit code is never checked, so a failing process goes
+                    // unnoticed here.
+                    if(!wait) return;
+                    //This fixes hangs experienced on some code paths
+                    do
+                    {
+                        if (!process.HasExited)
+                        {
+                            process.Refresh();
+                        }
+                    }
+                    while (!process.WaitForExit(100));
+                    // A nonzero exit becomes a Win32Exception carrying that code. It is logged and
+                    // rethrown below.
+                    if (process.ExitCode != 0)
+                    {
+                        Logger.Error($"Detected error in command line result. Throwing Win32Exception.");
+                        throw new Win32Exception(process.ExitCode);
+                    }
+                    Logger.Debug("Process started successfully.");
                 }
-                while (!process.WaitForExit(100));
-                // A nonzero exit becomes a Win32Exception carrying that code. It is logged and
-                // rethrown below.
-                if (process.ExitCode != 0)
-                {
-                    Logger.Error($"Detected error in command line result. Throwing Win32Exception.");
-                    throw new Win32Exception(process.ExitCode);
-                }
-                Logger.Debug("Process started successfully.");
             }
             catch (Exception e)
             {

@@ -28,9 +28,9 @@ namespace JitCut.PackageXmlService.Service {
 				var packageFromXml = (TSource)serializer.Deserialize(reader);
 				var package = _packageMapper.Map<TSource, Package>(packageFromXml);
 
-				var tempVhdNameAndPath = Regex.Replace(packageUri, ".package.xml", ".vhd");
+				var tempVhdNameAndPath = Regex.Replace(packageUri, @"\.package\.xml$", ".vhd");
 				var fileName = Path.GetFileName(tempVhdNameAndPath);
-				var filePath = tempVhdNameAndPath.Replace(fileName, string.Empty).TrimEnd('\\');
+				var filePath = tempVhdNameAndPath.Substring(0, tempVhdNameAndPath.Length - fileName.Length).TrimEnd('\\');
 				package.FilePath = filePath;
 				package.FileName = fileName;
 
