@@ -100,15 +100,7 @@ namespace FlexDiskMessages.Queue
             where TReq : class
             where TResp : class
             {
-            lock (_lock)
-            {
-                if (!_initialized)
-                {
-                    _logger.Info("Initializing queue manager.");
-                    Initialize();
-                }
-            }
-            return _bus.Request<TReq, TResp>(requestType);
+            return Bus.Request<TReq, TResp>(requestType);
         }
 
         public void Publish(UserStateChangeMessage stateChange)
