@@ -160,4 +160,12 @@ namespace CbReg
     public delegate void CbRegPreQueryValueKeyEvent(CallbackRegistry Sender, object UserContext, string ValueName, KEY_VALUE_INFORMATION_CLASS KeyValueInformationClass, CbRegInformation KeyValueInformation, ref bool CallPostCallback, ref bool StopFiltering);
 
     public delegate void CbRegPreRenameKeyEvent(CallbackRegistry Sender, object UserContext, string NewName, ref bool Processed, ref bool CallPostCallback, ref bool StopFiltering);
+
+    /// <summary>
+    /// Handlers run before a key's information changes; setting Processed marks the operation
+    /// handled, CallPostCallback asks for a follow-up notice.
+    /// </summary>
+    public delegate void CbRegPreSetInformationKeyEvent(CallbackRegistry Sender, object UserContext, KEY_SET_INFORMATION_CLASS KeySetInformationClass, CbRegInformation KeyInformation, ref bool Processed, ref bool CallPostCallback, ref bool StopFiltering);
+
+    public delegate void CbRegPreSetValueKeyEvent(CallbackRegistry Sender, object UserContext, string ValueName, CbRegInformation ValueData, ref bool Processed, ref bool CallPostCallback, ref bool StopFiltering);
 }
