@@ -121,7 +121,7 @@ namespace CbReg
             get
             {
                 // Active is true for any value but -1, including a zero pointer.
-                return (IntPtr)mFilter != (IntPtr)(-1);
+                return mFilter != (IntPtr)(-1);
             }
         }
 
@@ -136,7 +136,7 @@ namespace CbReg
         /// </summary>
         public unsafe void StopFilter()
         {
-            if ((IntPtr)mFilter != (IntPtr)(-1))
+            if (mFilter != (IntPtr)(-1))
             {
                 REGFLT_FUNCTIONS.RegFltStopFilter(mFilter.ToPointer());
                 REGFLT_FUNCTIONS.RegFltRemoveFilter(mFilter.ToPointer());
@@ -265,14 +265,13 @@ namespace CbReg
         public unsafe void AddFilteredProcessByName(String ProcessName, [param: MarshalAs(UnmanagedType.U1)] bool IncludeChildren)
         {
             CheckActive();
-            char* ProcessName1;
-            ProcessName1 = (char*)Marshal.StringToHGlobalUni(ProcessName).ToPointer();
-            int ok = REGFLT_FUNCTIONS.RegFltAddFilteredProcessByName(mFilter.ToPointer(), ProcessName1, 0, IncludeChildren ? 1 : 0);
+            char* nativeProcessName = (char*)Marshal.StringToHGlobalUni(ProcessName).ToPointer();
+            int ok = REGFLT_FUNCTIONS.RegFltAddFilteredProcessByName(mFilter.ToPointer(), nativeProcessName, 0, IncludeChildren ? 1 : 0);
             // The last status is read before FreeHGlobal so the free cannot change the error the
             // exception reports.
             uint status = REGFLT_FUNCTIONS.RegFltGetLastStatus();
             // Freed before the failure check, so the throw below leaks nothing.
-            Marshal.FreeHGlobal((IntPtr)ProcessName1);
+            Marshal.FreeHGlobal((IntPtr)nativeProcessName);
             if (ok == 0)
                 throw new ECBRegError(status);
         }
@@ -280,11 +279,10 @@ namespace CbReg
         public unsafe void RemoveFilteredProcessByName(String ProcessName)
         {
             CheckActive();
-            char* ProcessName1;
-            ProcessName1 = (char*)Marshal.StringToHGlobalUni(ProcessName).ToPointer();
-            int ok = REGFLT_FUNCTIONS.RegFltRemoveFilteredProcessByName(mFilter.ToPointer(), ProcessName1, 0);
+            char* nativeProcessName = (char*)Marshal.StringToHGlobalUni(ProcessName).ToPointer();
+            int ok = REGFLT_FUNCTIONS.RegFltRemoveFilteredProcessByName(mFilter.ToPointer(), nativeProcessName, 0);
             uint status = REGFLT_FUNCTIONS.RegFltGetLastStatus();
-            Marshal.FreeHGlobal((IntPtr)ProcessName1);
+            Marshal.FreeHGlobal((IntPtr)nativeProcessName);
             if (ok == 0)
                 throw new ECBRegError(status);
         }
@@ -292,11 +290,10 @@ namespace CbReg
         public unsafe void AddNonFilteredProcessByName(String ProcessName, [param: MarshalAs(UnmanagedType.U1)] bool IncludeChildren)
         {
             CheckActive();
-            char* ProcessName1;
-            ProcessName1 = (char*)Marshal.StringToHGlobalUni(ProcessName).ToPointer();
-            int ok = REGFLT_FUNCTIONS.RegFltAddFilteredProcessByName(mFilter.ToPointer(), ProcessName1, 1, IncludeChildren ? 1 : 0);
+            char* nativeProcessName = (char*)Marshal.StringToHGlobalUni(ProcessName).ToPointer();
+            int ok = REGFLT_FUNCTIONS.RegFltAddFilteredProcessByName(mFilter.ToPointer(), nativeProcessName, 1, IncludeChildren ? 1 : 0);
             uint status = REGFLT_FUNCTIONS.RegFltGetLastStatus();
-            Marshal.FreeHGlobal((IntPtr)ProcessName1);
+            Marshal.FreeHGlobal((IntPtr)nativeProcessName);
             if (ok == 0)
                 throw new ECBRegError(status);
         }
@@ -304,11 +301,10 @@ namespace CbReg
         public unsafe void RemoveNonFilteredProcessByName(String ProcessName)
         {
             CheckActive();
-            char* ProcessName1;
-            ProcessName1 = (char*)Marshal.StringToHGlobalUni(ProcessName).ToPointer();
-            int ok = REGFLT_FUNCTIONS.RegFltRemoveFilteredProcessByName(mFilter.ToPointer(), ProcessName1, 1);
+            char* nativeProcessName = (char*)Marshal.StringToHGlobalUni(ProcessName).ToPointer();
+            int ok = REGFLT_FUNCTIONS.RegFltRemoveFilteredProcessByName(mFilter.ToPointer(), nativeProcessName, 1);
             uint status = REGFLT_FUNCTIONS.RegFltGetLastStatus();
-            Marshal.FreeHGlobal((IntPtr)ProcessName1);
+            Marshal.FreeHGlobal((IntPtr)nativeProcessName);
             if (ok == 0)
                 throw new ECBRegError(status);
         }
@@ -732,7 +728,7 @@ namespace CbReg
         /// </summary>
         protected void CheckActive()
         {
-            if ((IntPtr)mFilter == (IntPtr)(-1))
+            if (mFilter == (IntPtr)(-1))
                 throw new ECBRegError(ECBRegError.errStorageNotActive);
         }
 
@@ -741,7 +737,7 @@ namespace CbReg
         /// </summary>
         protected void CheckInactive()
         {
-            if ((IntPtr)mFilter != (IntPtr)(-1))
+            if (mFilter != (IntPtr)(-1))
                 throw new ECBRegError(ECBRegError.errStorageIsActive);
         }
 

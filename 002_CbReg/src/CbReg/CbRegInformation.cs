@@ -84,7 +84,7 @@ namespace CbReg
 				{
 					throw(new Exception());
 				}
-				mRawDataLength = (UInt32)value;
+				mRawDataLength = value;
 			}
 		}
 		public bool RawDataChanged
@@ -101,7 +101,7 @@ namespace CbReg
 				{
 					throw(new Exception());
 				}
-				mRawDataChanged = (bool)value;
+				mRawDataChanged = value;
 			}
 		}
 		public bool ReadOnly
@@ -122,7 +122,7 @@ namespace CbReg
 			{
 				throw(new Exception());
 			}
-			mRawDataChanged = (bool)true;
+			mRawDataChanged = true;
 		}
 
 		//  Auxiliary methods 
@@ -134,8 +134,8 @@ namespace CbReg
 			{
 				// Length is in bytes and text is UTF-16, so bytes are halved; an odd trailing byte
 				// is dropped, e.g. 7 bytes give 3 chars. No terminator is stripped here.
-				chars= ((uint)((UInt32)((UInt32)((UInt32)DataLength >> 1))));
-				functionReturnValue =   new String((char*)Data.ToPointer(), 0, (int)chars) ;
+				chars = DataLength >> 1;
+				functionReturnValue = new String((char*)Data.ToPointer(), 0, (int)chars);
 			}
 			return functionReturnValue;
 		}
@@ -151,46 +151,42 @@ namespace CbReg
 			List<String> Strings = new List<String>();
 			String  MultiString  = default(String );
 			UInt32 StringLength = 0;
-			IntPtr DataPointer = IntPtr.Zero;
 
 			unsafe
 			{
 				char* pString = (char*)Data.ToPointer();
-				StringLength = (uint)0;
+				StringLength = 0;
 				// i counts remaining UTF-16 chars; each pass consumes one char, either extending
 				// the current string or closing it at a zero.
-				i= ((uint)((UInt32)((UInt32)((UInt32)DataLength >> 1))));
+				i = DataLength >> 1;
 				if (i > 0)
 				{
 					while (i > 0)
 					{
 						i = i - 1;
-						// p_Char is the char just past the current run; StringLength counts chars,
-						// so the byte offset is doubled.
-						char* p_Char = (char*)((System.Int64)pString + (Int64)(StringLength * 2));
+						// p_Char is the char just past the current run.
+						char* p_Char = pString + StringLength;
 						if (*((UInt16*)p_Char) == 0)
 						{
 							if (StringLength == 0)
 							{
 								break;
 							}
-							DataPointer = (IntPtr)pString;
-							MultiString =   new String((char*)DataPointer.ToPointer(), 0, (int)StringLength * 2 >> 1) ;
+							MultiString = new String(pString, 0, (int)StringLength);
 							Strings.Add(MultiString);
-							pString = (char*)((System.Int64)p_Char + 2);
+							pString = p_Char + 1;
 							StringLength = 0;
 						}
 						else
 						{
-							StringLength = (UInt32)((UInt32)StringLength + 1);
+							StringLength = StringLength + 1;
 						}
 					}
 					// Buffers lacking the final terminator still yield their last string, e.g.
 					// "ab\0cd" gives "ab" and "cd".
 					if (StringLength > 0)
 					{
-						DataPointer = (IntPtr)pString;
-						MultiString =   new String((char*)DataPointer.ToPointer(), 0, (int)StringLength << 1 >> 1) ;
+						MultiString = new String(pString, 0, (int)StringLength);
 						Strings.Add(MultiString);
 					}
 				}
@@ -203,8 +199,8 @@ namespace CbReg
 		internal static byte[] DataToByteArray(IntPtr Data, UInt32 DataLength)
 		{
 			byte[] functionReturnValue = default(byte[]);
-			// DataLength - 1 + 1 equals DataLength; zero length gives an empty array.
-			functionReturnValue = new byte[(int)(DataLength - 1 + 1)];
+			// Zero length gives an empty array.
+			functionReturnValue = new byte[DataLength];
 			Marshal.Copy(Data, functionReturnValue, 0, (int)DataLength);
 			return functionReturnValue;
 		}
@@ -212,7 +208,6 @@ namespace CbReg
 		internal static Int32 DataToDWord(IntPtr Data, UInt32 DataLength)
 		{
 			Int32 functionReturnValue = 0;
-			functionReturnValue = 0;
 			// Buffers shorter than 4 bytes yield 0 instead of reading past the data.
 			if (DataLength >= 4)
 			{
@@ -224,7 +219,6 @@ namespace CbReg
 		internal static Int64 DataToQWord(IntPtr Data, UInt32 DataLength)
 		{
 			Int64 functionReturnValue = 0;
-			functionReturnValue = 0;
 			if (DataLength >= 8)
 			{
 				functionReturnValue = Marshal.ReadInt64(Data);
@@ -248,52 +242,52 @@ namespace CbReg
 				switch (Type)
 				{
 					case  VALUE_DATA_TYPE.  REG_NONE  : 
-						bytes = new byte[(int)(DataLength - 1 + 1)];
+						bytes = new byte[DataLength];
 						Marshal.Copy(Data, bytes, 0, (int)DataLength);
 						functionReturnValue = bytes;
 						break;
 					case  VALUE_DATA_TYPE.  REG_DWORD_BIG_ENDIAN  : 
-						bytes = new byte[(int)(DataLength - 1 + 1)];
+						bytes = new byte[DataLength];
 						Marshal.Copy(Data, bytes, 0, (int)DataLength);
 						functionReturnValue = bytes;
 						break;
 					case  VALUE_DATA_TYPE.  REG_LINK  : 
-						bytes = new byte[(int)(DataLength - 1 + 1)];
+						bytes = new byte[DataLength];
 						Marshal.Copy(Data, bytes, 0, (int)DataLength);
 						functionReturnValue = bytes;
 						break;
 					case  VALUE_DATA_TYPE.  REG_RESOURCE_LIST  : 
-						bytes = new byte[(int)(DataLength - 1 + 1)];
+						bytes = new byte[DataLength];
 						Marshal.Copy(Data, bytes, 0, (int)DataLength);
 						functionReturnValue = bytes;
 						break;
 					case  VALUE_DATA_TYPE.  REG_FULL_RESOURCE_DESCRIPTOR  : 
-						bytes = new byte[(int)(DataLength - 1 + 1)];
+						bytes = new byte[DataLength];
 						Marshal.Copy(Data, bytes, 0, (int)DataLength);
 						functionReturnValue = bytes;
 						break;
 					case  VALUE_DATA_TYPE.  REG_RESOURCE_REQUIREMENTS_LIST  : 
-						bytes = new byte[(int)(DataLength - 1 + 1)];
+						bytes = new byte[DataLength];
 						Marshal.Copy(Data, bytes, 0, (int)DataLength);
 						functionReturnValue = bytes;
 						break;
 					case  VALUE_DATA_TYPE.  REG_SZ  : 
 					case  VALUE_DATA_TYPE.  REG_EXPAND_SZ  : 
-						actualLength = (uint)DataLength;
+						actualLength = DataLength;
 						if (DataLength >= 2)
 						{
 							// Reads the last whole UTF-16 char, with the length rounded down to
 							// even; e.g. 7 bytes checks bytes 4-5. Only a single terminating zero
 							// is removed.
-							if (*((UInt16*)((System.Int64)((UInt32)((UInt32)DataLength >> 1) << 1) + (Int64)Data.ToPointer() - 2)) == 0)
+							if (*((UInt16*)((byte*)Data.ToPointer() + (DataLength >> 1 << 1) - 2)) == 0)
 							{
-								actualLength = (UInt32)((UInt32)DataLength - 2);
+								actualLength = DataLength - 2;
 							}
 						}
-						functionReturnValue =   new String((char*)Data.ToPointer(), 0, (int)actualLength >> 1) ;
+						functionReturnValue = new String((char*)Data.ToPointer(), 0, (int)actualLength >> 1);
 						break;
 					case  VALUE_DATA_TYPE.  REG_BINARY  : 
-						bytes = new byte[(int)(DataLength - 1 + 1)];
+						bytes = new byte[DataLength];
 						Marshal.Copy(Data, bytes, 0, (int)DataLength);
 						functionReturnValue = bytes;
 						break;
@@ -349,24 +343,21 @@ namespace CbReg
 				writtenBytes = 0;
 				for (i = 0; i <= Object.Length - 1; i++)
 				{
-					UInt32 currentWrittenBytes = default(UInt32);
-					IntPtr newData = (IntPtr)pAddress;
-					currentWrittenBytes = StringToData(Object[(int)i], newData, Length);
-					
+					UInt32 currentWrittenBytes = StringToData(Object[(int)i], (IntPtr)pAddress, Length);
 					pAddress = pAddress + currentWrittenBytes;
 					// Length is unsigned, so this relies on StringToData never returning more than
 					// the Length it was given; otherwise it wraps to a huge value.
 					Length -= currentWrittenBytes;
-					writtenBytes = (UInt32)((UInt32)currentWrittenBytes + writtenBytes);
+					writtenBytes = currentWrittenBytes + writtenBytes;
 				}
 				if (Length < 2)
 				{
-					functionReturnValue = (UInt32)writtenBytes;
+					functionReturnValue = writtenBytes;
 					return functionReturnValue;
 				}
 				//  Add zero termination
 				*((Int16*)pAddress) = 0;
-				functionReturnValue = (UInt32)((UInt32)writtenBytes + 2);
+				functionReturnValue = writtenBytes + 2;
 			}
 
 			return functionReturnValue;
@@ -413,9 +404,8 @@ namespace CbReg
 			UInt32 functionReturnValue = default(UInt32);
 			UInt32 size = 0;
 			// Copies at most Length bytes, so longer arrays are truncated without error.
-			size = (UInt32)((Object.Length >= Length) ? Length : (UInt32)Object.Length);
-			int  sizeAsInt = (int)size;
-			Marshal.Copy(Object, 0, Data, sizeAsInt);
+			size = (Object.Length >= Length) ? Length : (UInt32)Object.Length;
+			Marshal.Copy(Object, 0, Data, (int)size);
 			functionReturnValue = size;
 			return functionReturnValue;
 		}
@@ -452,39 +442,39 @@ namespace CbReg
 					case  VALUE_DATA_TYPE.  REG_NONE  : 
 						theBytes = (byte[])Object;
 						// Truncates to the space available.
-						size= ((uint)((theBytes.Length >= Length) ? Length : (uint)theBytes.Length));
+						size = (theBytes.Length >= Length) ? Length : (uint)theBytes.Length;
 						Marshal.Copy(theBytes, 0, Data, (int)size);
-						functionReturnValue = (UInt32)size;
+						functionReturnValue = size;
 						break;
 					case  VALUE_DATA_TYPE.  REG_DWORD_BIG_ENDIAN  : 
 						theBytes = (byte[])Object;
-						size= ((uint)((theBytes.Length >= Length) ? Length : (uint)theBytes.Length));
+						size = (theBytes.Length >= Length) ? Length : (uint)theBytes.Length;
 						Marshal.Copy(theBytes, 0, Data, (int)size);
-						functionReturnValue = (UInt32)size;
+						functionReturnValue = size;
 						break;
 					case  VALUE_DATA_TYPE.  REG_LINK  : 
 						theBytes = (byte[])Object;
-						size= ((uint)((theBytes.Length >= Length) ? Length : (uint)theBytes.Length));
+						size = (theBytes.Length >= Length) ? Length : (uint)theBytes.Length;
 						Marshal.Copy(theBytes, 0, Data, (int)size);
-						functionReturnValue = (UInt32)size;
+						functionReturnValue = size;
 						break;
 					case  VALUE_DATA_TYPE.  REG_RESOURCE_LIST  : 
 						theBytes = (byte[])Object;
-						size= ((uint)((theBytes.Length >= Length) ? Length : (uint)theBytes.Length));
+						size = (theBytes.Length >= Length) ? Length : (uint)theBytes.Length;
 						Marshal.Copy(theBytes, 0, Data, (int)size);
-						functionReturnValue = (UInt32)size;
+						functionReturnValue = size;
 						break;
 					case  VALUE_DATA_TYPE.  REG_FULL_RESOURCE_DESCRIPTOR  : 
 						theBytes = (byte[])Object;
-						size= ((uint)((theBytes.Length >= Length) ? Length : (uint)theBytes.Length));
+						size = (theBytes.Length >= Length) ? Length : (uint)theBytes.Length;
 						Marshal.Copy(theBytes, 0, Data, (int)size);
-						functionReturnValue = (UInt32)size;
+						functionReturnValue = size;
 						break;
 					case  VALUE_DATA_TYPE.  REG_RESOURCE_REQUIREMENTS_LIST  : 
 						theBytes = (byte[])Object;
-						size= ((uint)((theBytes.Length >= Length) ? Length : (uint)theBytes.Length));
+						size = (theBytes.Length >= Length) ? Length : (uint)theBytes.Length;
 						Marshal.Copy(theBytes, 0, Data, (int)size);
-						functionReturnValue = (UInt32)size;
+						functionReturnValue = size;
 						break;
 					case  VALUE_DATA_TYPE.  REG_SZ  : 
 					case  VALUE_DATA_TYPE.  REG_EXPAND_SZ  : 
@@ -492,24 +482,22 @@ namespace CbReg
 						break;
 					case  VALUE_DATA_TYPE.  REG_BINARY  : 
 						theBytes = (byte[])Object;
-						size= ((uint)((theBytes.Length >= Length) ? Length : (uint)theBytes.Length));
+						size = (theBytes.Length >= Length) ? Length : (uint)theBytes.Length;
 						Marshal.Copy(theBytes, 0, Data, (int)size);
-						functionReturnValue = (UInt32)size;
+						functionReturnValue = size;
 						break;
 					case  VALUE_DATA_TYPE.  REG_DWORD  : 
 						// DWORD and QWORD writes ignore Length, so the buffer must already hold 4
 						// or 8 bytes.
-						Int32 theInt32 = (Int32)Object;
-						Marshal.WriteInt32(Data, theInt32);
-						functionReturnValue = (UInt32)4;
+						Marshal.WriteInt32(Data, (Int32)Object);
+						functionReturnValue = 4;
 						break;
 					case  VALUE_DATA_TYPE.  REG_MULTI_SZ  : 
 						functionReturnValue = MultiStringToData((string[]) Object, Data, Length);
 						break;
 					case  VALUE_DATA_TYPE.  REG_QWORD  : 
-						Int64 theInt64 = (Int64)Object;
-						Marshal.WriteInt64(Data, theInt64);
-						functionReturnValue = (UInt32)8;
+						Marshal.WriteInt64(Data, (Int64)Object);
+						functionReturnValue = 8;
 						break;
 					default:
 						functionReturnValue = 0;
@@ -590,10 +578,10 @@ namespace CbReg
 		internal CbRegInformation([MarshalAs(UnmanagedType.U1)]bool ReadOnly, IntPtr RawData, UInt32 RawDataBufferLength, UInt32 RawDataLength)
 		{
 			mRawData = RawData;
-			mRawDataBufferLength = (UInt32)RawDataBufferLength;
-			mRawDataLength = (UInt32)RawDataLength;
-			mRawDataChanged = (bool)false;
-			mReadOnly = (bool)ReadOnly;
+			mRawDataBufferLength = RawDataBufferLength;
+			mRawDataLength = RawDataLength;
+			mRawDataChanged = false;
+			mReadOnly = ReadOnly;
 		}
 	}
 	#endregion

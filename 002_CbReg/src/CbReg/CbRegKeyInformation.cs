@@ -13,7 +13,7 @@ internal partial class CbRegKeyInformation : CbRegInformation
 	{
     
     // Key query wrappers are always writable, so Synchronize can write results back.
-    mKeyInformationClass = (KEY_INFORMATION_CLASS ) KeyInformationClass;
+    mKeyInformationClass = KeyInformationClass;
 	}
   //  Properties 
   public KEY_INFORMATION_CLASS KeyInformationClass
@@ -86,7 +86,7 @@ internal partial class CbRegKeyInformation : CbRegInformation
 		break;
       case  KEY_INFORMATION_CLASS.  KeyVirtualizationInformation  : 
         SynchronizeKeyVirtualizationInformation(Object);
-		break;;
+		break;
       default:
         //Something wrong with type
         break;

@@ -19,8 +19,8 @@ internal class CbRegKeyMultipleValueInformation : CbRegInformation
   //  Constructors 
 	public	CbRegKeyMultipleValueInformation(IntPtr RawData, UInt32 RawDataBufferLength, UInt32 RawDataLength, UInt32 EntryCount, [MarshalAs(UnmanagedType.U1)]bool RequestRequiredLength) : base( false, RawData, RawDataBufferLength, RawDataLength )
 	{
-        mEntryCount = (UInt32)EntryCount;
-        mRequestRequiredLength = (bool)RequestRequiredLength;
+        mEntryCount = EntryCount;
+        mRequestRequiredLength = RequestRequiredLength;
 	}
   
   //  Methods 
@@ -29,8 +29,8 @@ internal class CbRegKeyMultipleValueInformation : CbRegInformation
     UInt32 i = 0;
     // Array always has mEntryCount elements; when the buffer is too short they keep default values
     // rather than throwing.
-    CbRegMultipleValueEntry[] functionReturnValue = new CbRegMultipleValueEntry[(int)mEntryCount-1 + 1];
-    UInt32 RequiredLength = (UInt32)(12 * mEntryCount);
+    CbRegMultipleValueEntry[] functionReturnValue = new CbRegMultipleValueEntry[mEntryCount];
+    UInt32 RequiredLength = 12 * mEntryCount;
     
     unsafe
     {
@@ -44,13 +44,13 @@ internal class CbRegKeyMultipleValueInformation : CbRegInformation
             Int32 j = 0;
             for (i = 0; i < mEntryCount; i++)
             {
-                _CBREG_MULTIPLE_VALUE_ENTRY* p_EntryInfo = (_CBREG_MULTIPLE_VALUE_ENTRY*)((System.Int64)RawData.ToPointer() + j);
-                functionReturnValue[(int)i].Type = (VALUE_DATA_TYPE)(*(Int32*)p_EntryInfo);
-                if (*((UInt32*)((System.Int64)p_EntryInfo + 4)) > 0)
+                _CBREG_MULTIPLE_VALUE_ENTRY* p_EntryInfo = (_CBREG_MULTIPLE_VALUE_ENTRY*)((byte*)RawData.ToPointer() + j);
+                functionReturnValue[(int)i].Type = (VALUE_DATA_TYPE)p_EntryInfo->Type;
+                if (p_EntryInfo->DataLength > 0)
                 {
                     // The data pointer is read as 32 bits, matching the 12-byte entry layout.
-                    IntPtr p_Data = new IntPtr(*((Int32*) ((System.Int64)p_EntryInfo + 8)));
-                    functionReturnValue[(int)i].Data = DataToObject((VALUE_DATA_TYPE)(*(Int32*)p_EntryInfo), p_Data, *((UInt32*)((System.Int64)p_EntryInfo + 4)));
+                    IntPtr p_Data = new IntPtr(p_EntryInfo->Data);
+                    functionReturnValue[(int)i].Data = DataToObject((VALUE_DATA_TYPE)p_EntryInfo->Type, p_Data, p_EntryInfo->DataLength);
                 }
                 else
                 {

@@ -13,7 +13,7 @@ internal partial class CbRegKeySetInformation : CbRegInformation
 	public	CbRegKeySetInformation(KEY_SET_INFORMATION_CLASS  KeySetInformationClass, IntPtr RawData, UInt32 RawDataLength) : base( true, RawData, RawDataLength, RawDataLength )
 	{
     
-    mKeySetInformationClass = (KEY_SET_INFORMATION_CLASS ) KeySetInformationClass;
+    mKeySetInformationClass = KeySetInformationClass;
 	}
   //  Properties 
   public KEY_SET_INFORMATION_CLASS KeySetInformationClass

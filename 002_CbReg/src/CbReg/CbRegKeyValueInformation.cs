@@ -14,7 +14,7 @@ internal partial class CbRegKeyValueInformation : CbRegInformation
 	public	CbRegKeyValueInformation([MarshalAs(UnmanagedType.U1)]bool ReadOnly, KEY_VALUE_INFORMATION_CLASS  KeyValueInformationClass, IntPtr RawData, UInt32 RawDataBufferLength, UInt32 RawDataLength) : base( ReadOnly, RawData, RawDataBufferLength, RawDataLength )
 	{
     
-    mKeyValueInformationClass = (KEY_VALUE_INFORMATION_CLASS ) KeyValueInformationClass;
+    mKeyValueInformationClass = KeyValueInformationClass;
 	}
   //  Properties 
   public KEY_VALUE_INFORMATION_CLASS KeyValueInformationClass
@@ -71,7 +71,7 @@ internal partial class CbRegKeyValueInformation : CbRegInformation
 		break;
       case  KEY_VALUE_INFORMATION_CLASS.  KeyValuePartialInformation  : 
         SynchronizeKeyValuePartialInformation(Object);
-		break;;
+		break;
       default:
         //Something wrong with type
         break;

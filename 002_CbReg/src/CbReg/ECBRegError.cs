@@ -17,7 +17,7 @@ namespace CbReg
 		internal static string errUnknown = "Unknown error";
 
 		//Constructor
-		internal int mErrorCode = 1359;
+		internal int mErrorCode = (int)WIN32_ERROR.ERROR_INTERNAL_ERROR;
 		public ECBRegError(string Message, UInt32 ErrorCode) : base((int)ErrorCode, Message)
 		{
 			mErrorCode = (int)ErrorCode;
@@ -31,7 +31,7 @@ namespace CbReg
 		{
 		}
 
-		public ECBRegError(string Message) : base(1359, Message)
+		public ECBRegError(string Message) : base((int)WIN32_ERROR.ERROR_INTERNAL_ERROR, Message)
 		{
 		}
 
@@ -93,7 +93,7 @@ namespace CbReg
 
 		public void Dispose()
 		{
-			Dispose((bool)true);
+			Dispose(true);
 			GC.SuppressFinalize(this);
 		}
 	}
