@@ -88,8 +88,6 @@ namespace JitCut.Api
                 LastModifiedTicks = lastModifiedTicks
             };
 
-            string secret64;
-
             // A null cloudType throws NullReferenceException here.
             switch (cloudType.ToLowerInvariant())
             {
@@ -109,8 +107,7 @@ namespace JitCut.Api
                     result.BucketName = containerName;
                     // The credential is sent as Base64 of its UTF-8 bytes. For example, "{}"
                     // becomes "e30=".
-                    secret64 = Convert.ToBase64String(Encoding.UTF8.GetBytes(secretCredential));
-                    result.GoogleCredentialJson = secret64;
+                    result.GoogleCredentialJson = Convert.ToBase64String(Encoding.UTF8.GetBytes(secretCredential));
                     break;
             }
 

@@ -51,7 +51,6 @@ namespace JitCut.Task
             }
             _jitGuid = jitGuid;
             _scGuid = scGuid;
-            _fileSystem = fileSystem;
         }
 
         private static readonly log4net.ILog Logger = log4net.LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);

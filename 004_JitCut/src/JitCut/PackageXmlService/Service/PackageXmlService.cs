@@ -42,12 +42,7 @@ namespace JitCut.PackageXmlService.Service {
 			var serializer = new XmlSerializer(typeof(List<TSource>));
 			using(var reader = XmlReader.Create(packagesUri)) {
 				var packagesFromXml = (List<TSource>)serializer.Deserialize(reader);
-				try {
-					return _packageMapper.Map<List<TSource>, List<Package>>(packagesFromXml);
-				}
-				catch(Exception) {
-					throw;
-				}
+				return _packageMapper.Map<List<TSource>, List<Package>>(packagesFromXml);
 			}
 		}
 
@@ -96,8 +91,7 @@ namespace JitCut.PackageXmlService.Service {
 			if(!File.Exists(packageUri))
 				return null;
 
-			var package = XmlSerialization.Get<Package>(packageUri);
-			return package;
+			return XmlSerialization.Get<Package>(packageUri);
 		}
 
 		/// <summary>
