@@ -677,8 +677,8 @@ namespace FlexDiskMessages.Extensions
         /// <param name="def">The default mappingname.</param>
         public static string GetEnvironmentVariable(this string value, string def = null)
         {
-            string wintempVariable = Environment.GetEnvironmentVariable(value);
-            return (wintempVariable.IsEmpty()) ? def : wintempVariable;
+            string variableValue = Environment.GetEnvironmentVariable(value);
+            return (variableValue.IsEmpty()) ? def : variableValue;
         }
         #endregion
     }

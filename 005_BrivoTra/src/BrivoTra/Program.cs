@@ -76,7 +76,7 @@ namespace BrivoTra
                 var fileAppenderPath = XElement.Load(configuration.FilePath).Descendants("appender")
                     .Where(aps => (aps.Attribute("name")?.Value == appender.Name))
                     .Select(aps => aps.Descendants("param")
-                        .First(p => (p.Attribute("name")?.Value.ToString().ToLower() == "file"))
+                        .First(p => (p.Attribute("name")?.Value.ToLower() == "file"))
                         .Attribute("value")?.Value);
                 var fileAppenderPathArray = fileAppenderPath as string[] ?? fileAppenderPath.ToArray();
                 if (fileAppenderPathArray.Any())
