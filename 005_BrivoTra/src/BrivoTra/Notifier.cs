@@ -210,14 +210,14 @@ namespace BrivoTra
             _logger.Debug("Attaching VHD at path: " + vhdPath);
             // vhd.exe is looked up beside this executable, not on PATH.
             var startupPath = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
-            var vhdup = Path.Combine(startupPath, "vhd.exe");
+            var vhdExePath = Path.Combine(startupPath, "vhd.exe");
 
             // If the path doesn't exist, create a new VHD
             if (!File.Exists(vhdPath))
             {
                 _logger.Debug("VHD path does not exist. Creating new profile disk.");
                 // Failures inside CreateVhd surface as Win32Exception and propagate to Main.
-                if (!CreateVhd(vhdup, vhdPath, userSid))
+                if (!CreateVhd(vhdExePath, vhdPath, userSid))
                 {
                     _logger.Error("Unable to continue with ProfileDisk operations. Exiting.");
                     return;
@@ -227,7 +227,7 @@ namespace BrivoTra
             // Here, we can assume the disk exists. Attach it and create the appropriate registry
             // edits. Were not passing a drive letter because we can choose a junction.
             _logger.Debug("Attaching to disk at path: " + vhdPath);
-            if (!AttachVhd(vhdup, vhdPath))
+            if (!AttachVhd(vhdExePath, vhdPath))
             {
                 _logger.Error("Failed to attach ProfileDisk.");
             }
@@ -371,7 +371,7 @@ namespace BrivoTra
         /// <summary>
         /// Create a VHD at a given path with a given user SID.
         /// </summary>
-        /// <param name="vhdExePath">Full path to VHD.</param>
+        /// <param name="vhdExePath">Path to VHD executable.</param>
         /// <param name="vhdFilePath">Target Path to ProfileDisk</param>
         /// <param name="userSid">SID associated to ProfileDisk.</param>
         /// <returns>True when the disk exists after the operation.</returns>
